@@ -1,0 +1,9 @@
+using System.Windows.Forms;
+
+namespace EL {
+	/// <summary>
+	/// Takes no arguments and returns nothing.
+	/// </summary>
+	internal delegate void SimpleDelegateHandler();
+	
+}

@@ -1,0 +1,89 @@
+namespace ProxyUtils {
+	using System;
+	using System.Net;
+	using System.Net.Sockets;
+	using Utils;
+	using System.Runtime.CompilerServices;
+
+	public class ProxyTcpClient : TcpClient {
+		public Proxy Proxy;
+
+		ThreadMan ThreadMan = new ThreadMan();
+
+		internal TcpListener TcpListener;
+
+		event ExceptionHandler d;
+		public event ExceptionHandler OnException {
+			[MethodImpl(MethodImplOptions.Synchronized)]
+			add {
+				d = (ExceptionHandler)Delegate.Combine(d, value);
+				}
+			[MethodImpl(MethodImplOptions.Synchronized)]
+			remove {
+				d = (ExceptionHandler)Delegate.Remove(d, value);
+				}
+			}
+			
+		public delegate void IncomingHandler(TcpClientEx client);
+		event IncomingHandler f;
+		public event IncomingHandler OnIncoming {
+			[MethodImpl(MethodImplOptions.Synchronized)]
+			add {
+				f = (IncomingHandler)Delegate.Combine(f, value);
+				}
+			[MethodImpl(MethodImplOptions.Synchronized)]
+			remove {
+				f = (IncomingHandler)Delegate.Remove(f, value);
+				}
+			}	
+
+		internal void Incoming(TcpClientEx client) {		
+			if (f != null)
+				f(client );
+			}
+
+
+		public WebHeaderCollection ConnectGet(TcpClient tc, IPEndPoint ep, string[] headers) {
+			if (Proxy != null)
+				Proxy.ConnectHTTPGet(tc, new HostPort(ep), headers);
+			else {
+				tc.Connect(ep);
+				Proxy.WriteHTTPGet(tc.GetStream() , null, headers);
+				}	
+			NetworkStream rd = tc.GetStream();
+			string[] ss = Ut.ReadOneLineFromStream(rd).Split(' ', '\t');
+			if (ss.Length < 2 || ss[1] != "200")
+				throw new ConnectException();
+			return Ut.ReadHttpHeader(rd);
+			}
+		
+		
+		public void Bind(int port) {
+			TcpListener = new TcpListener(IPAddress.Any, port);
+			TcpListener.Start();
+			ThreadMan.Add(new TcpListenerThreadable(this));
+			}
+
+
+		public IPEndPoint PublicEndPoint {
+			get {		
+				IPAddress addr = Ut.GetGlobalIPAddress();
+				return addr != null ? new IPEndPoint(addr, ((IPEndPoint)TcpListener.LocalEndpoint).Port) : null;
+				}
+			}
+
+		internal void ExceptionRaised(Exception e) {
+			if (d != null)
+				d(e);
+			}
+
+		public void SignalStop() {
+			ThreadMan.SignalStop();
+			}
+
+		public void Join() {
+			ThreadMan.Join();
+			}
+
+		}
+	}

@@ -1,0 +1,138 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Utils;
+
+namespace Unet {
+ class BroadcastClient : UdpClient {
+ 	internal BroadcastClient() {
+		Client.Bind(new IPEndPoint(0, 0));	//UdpClient.Client
+ 		}
+
+	internal void Broadcast() {
+		MemoryStream ms = new MemoryStream();
+		BinaryWriter wr = new BinaryWriter(ms);
+		wr.Write((byte)0xff);
+		ArrayList adrs = UnetMan.Instance.MyEndPoints;	
+		wr.Write(adrs.Count);
+		foreach (IPEndPoint ep in adrs) 
+			Ut.Write(wr, ep);
+		byte[] bf = ms.ToArray();
+		ushort port = 5777;
+		for (int i=0; i<5; i++) 
+			Send(bf, bf.Length, new IPEndPoint(IPAddress.Parse("255.255.255.255"), port+i));						
+		Close();
+		}
+	}
+
+ class MsgExecutor : IThreadable {		
+		internal MsgExecutor() {
+			SleepTime = 5000;
+			}
+
+		protected override void VExecuteNonLoop() {			
+			while (!bStop) {
+				lock (UnetMan.Instance.QueueMsg)
+					Monitor.Wait(UnetMan.Instance.QueueMsg, SleepTime);
+				while (UnetMan.Instance.QueueMsg.Count != 0)
+					UnetMan.Instance.Process((Msg)UnetMan.Instance.QueueMsg.Dequeue());
+
+				DateTime dtOld = DateTime.Now - TimeSpan.FromMilliseconds(SleepTime);				
+				DateTime dtOld2 = DateTime.Now - TimeSpan.FromMilliseconds(SleepTime*3);
+				bool b = UnetMan.Instance.TimeLastReceived > dtOld2;
+				if (UnetMan.Instance.Connected != b)
+					UnetMan.Instance.ConnectionStateChanged(b);
+
+				PeerMan pm = UnetMan.Instance.PeerMan;
+				lock (pm) {
+					for (int i=pm.ActivePeers.Count-1; i >= 0; --i) {
+						Peer p = (Peer)pm.ActivePeers[i];
+						if (p.TimeLastReceived < dtOld2)
+							p.Deactivate();
+						else if (p.TimeLastReceived < dtOld || p.TimeLastSent < dtOld)
+							p.Send(new PingPacket());
+						}
+					}
+				}
+			}		
+		}
+
+ class WebExecutor : IThreadable {
+	DateTime dtPrev;
+	bool bDownloaded, bBroadcasted;
+	internal WebExecutor() {
+		SleepTime = 5000;
+		}
+
+	void ReadFrom(string url) {
+		bDownloaded = false;
+		try {
+			WebResponse response = UnetMan.RequestUrl(url);
+			StreamReader rd = new StreamReader(response.GetResponseStream());
+			string s;
+			while ((s = rd.ReadLine()) != null) 
+				UnetMan.Instance.AddLiveEntry(Ut.ParseHostPort(s)).IsServer = true;
+			bDownloaded = true;
+			}	
+		catch (Exception) {
+			if (bStop)
+				Thread.Abort();
+			}
+		}
+	
+	protected override void VExecute() {
+		int port = ((IPEndPoint)UnetMan.Instance.TUClient.UdpClient.Client.LocalEndPoint).Port;
+
+		ArrayList bad = new ArrayList();
+		ArrayList good = new ArrayList();
+		foreach (IPAddress address in Dns.GetHostEntry(Dns.GetHostName()).AddressList) {
+			good.Add(new IPEndPoint(address, port));
+			bool known = false;
+			foreach (IPEndPoint ep in UnetMan.Instance.MyEndPoints)
+				if (ep.Address.Equals(address)) {
+					known = true;
+					break;
+					}
+			if (!known)
+				bad.Add(address);
+			}
+		UnetMan.Instance.MyEndPoints = good;
+
+		if (!bBroadcasted) {
+			bBroadcasted = true;
+			new BroadcastClient().Broadcast();
+			}
+
+		if (bad.Count != 0 && !bDownloaded || DateTime.Now - dtPrev > TimeSpan.FromSeconds(120)) {
+			UnetMan.Instance.PeerMan.MakeAllGood();
+			dtPrev = DateTime.Now;
+
+			ReadFrom("http://www.peerlist.example/p2p/peers.txt");
+			ReadFrom("http://www.peerhub.example/p2p/peers.txt");
+			}
+		
+		foreach (IPAddress address in bad) {
+			if (Ut.IsGlobal(address)) {
+				IPEndPoint ep = UnetMan.Instance.TUClient.TcpClient.PublicEndPoint,
+					       epUdp = UnetMan.Instance.TUClient.UdpClient.PublicEndPoint;
+				if (ep != null && epUdp != null) {
+					string url = new Random((int)DateTime.Now.Ticks).Next() < 1073741823 ? "http://www.peerlist.example" : "http://www.peerhub.example";
+						url = string.Format("{0}/p2p/addpeer.cgi?{1}", url, ep);
+
+					UnetMan.Instance.Relay(new PeerPacket(UnetMan.Instance.MyGuid, ep, epUdp));
+					try {
+						UnetMan.RequestUrl(url);
+						}
+					catch (WebException) {
+						if (bStop)
+							Thread.Abort();
+						}
+					}
+				}
+			}
+		}
+	}
+}
