@@ -4,6 +4,6 @@ namespace EL {
 	/// <summary>
 	/// Takes no arguments and returns nothing.
 	/// </summary>
-	internal delegate void SimpleDelegateHandler();
+	public delegate void SimpleDelegateHandler();
 	
 }

@@ -78,9 +78,12 @@ namespace EL
 		}
 
 		private void OnStreamFlushHandler() {
+			timer.Start();
 		}
 		
 		internal void InvokeFlush() {
+			if (IsHandleCreated)
+				BeginInvoke(new SimpleDelegateHandler(OnStreamFlushHandler));
 		}
 		
 		public void ScrollDown() {

@@ -268,7 +268,7 @@ public class Messenger : IDisposable {
 	}
 
 	public event AccountInfoHandler OnAccountInfo;
-	public event Utils.SimpleDelegateHandler OnNotifyAboutMessage;
+	public event EL.SimpleDelegateHandler OnNotifyAboutMessage;
 	public event ChangeContactStateHandler OnChangeContactState;
 }
 }

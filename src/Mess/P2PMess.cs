@@ -42,6 +42,9 @@ namespace Mess
 }
 
 namespace App {
+	public struct PgMsgStruct {
+	}
+
 	public class AppClass {
 
 		public static Mess.FormMain FormMain;

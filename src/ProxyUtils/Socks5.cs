@@ -121,6 +121,7 @@ namespace ProxyUtils
             BinaryWriter w = new BinaryWriter(s);
 
             UdpEndPoint = Proxy.Cmd(udpAssociationClient, 3, new IPEndPoint(0, 0)).GetEndPoint();
+            ThreadMan.Add(new BindAddressDeterminer(this));
             Proxy.ReadReply(new BinaryReader(udpAssociationClient.GetStream()));
         }
 
