@@ -19,9 +19,9 @@ public class FormLog : Form {
 		Terminal.Dock = DockStyle.Fill;
 		Terminal.ReadOnly = true;
 		Controls.Add(Terminal);
-		// The handles are made now, on the window's thread, so other threads can marshal to it.
-		CreateHandle();
-		Terminal.CreateControl();
+		// The handles are made now, on the window's thread, so other threads can marshal to them.
+		IntPtr handle = Handle;
+		handle = Terminal.Handle;
 	}
 
 	public static StreamWriter StdOut {

@@ -1,0 +1,119 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Windows.Forms;
+using App;
+using Crypto;
+using Mess;
+using Xunit;
+
+namespace Tests {
+	/// <summary>
+	/// The program as Main starts it: a FormMain shown on this thread, whose events are pumped
+	/// while a test waits.
+	/// </summary>
+	public class WindowTests : IDisposable {
+		string dataDir = Util.NewDataDir();
+
+		public void Dispose() {
+			for (int i=Application.OpenForms.Count-1; i>=0; --i)
+				if (!(Application.OpenForms[i] is FormLog))
+					Application.OpenForms[i].Close();
+		}
+
+		static FormMain Open() {
+			FormMain main = new FormMain();
+			main.Show();
+			return main;
+		}
+
+		static T Find<T>() where T : Form {
+			foreach (Form form in Application.OpenForms)
+				if (form is T)
+					return (T)form;
+			return null;
+		}
+
+		static void Click(FormMain main, int menu, int item) {
+			((ToolStripMenuItem)main.MenuBar.Items[menu]).DropDownItems[item].PerformClick();
+		}
+
+		static AccountInfo CreateAccount(string nickName) {
+			FormAccountInfo form = Find<FormAccountInfo>();
+			form.Boxes[0].Text = nickName;
+			form.OnOK(null, null);
+			return Mess.Messenger.Instance.AccountMan.Profile.AccountInfo;
+		}
+
+		[Fact]
+		public void TheWindowOpensBindsTheNetworkAndAsksForAnAccount() {
+			FormMain main = Open();
+			Assert.Equal(5777, ((IPEndPoint)main.UnetMan.TUClient.TcpClient.TcpListener.LocalEndpoint).Port);
+			Assert.NotNull(FormLog.s_FormLog);
+			Assert.Equal("Own account info", Find<FormAccountInfo>().Text);
+		}
+
+		[Fact]
+		public void AnAccountIsSignedSavedEditedAndLoadedBack() {
+			FormMain main = Open();
+			AccountInfo ai = CreateAccount("");
+			Assert.True(Cryptor.Verify(ai.PublicKey, ai.Data, ai.Signature));
+			Assert.True(Util.WaitFor(() => main.Text.Contains("Unknown"), 10));
+			DateTime created = ai.UpdateTime;
+			Click(main, 0, 1);
+			CreateAccount("Alice");
+			Assert.True(ai.UpdateTime > created && Cryptor.Verify(ai.PublicKey, ai.Data, ai.Signature));
+			main.Close();
+
+			main = Open();
+			Assert.Equal("Alice", main.Messenger.AccountMan.Profile.AccountInfo.NickName);
+			Assert.Null(Find<FormAccountInfo>());
+			main.Close();
+			// With the main data file unreadable, the profile comes back from the account file.
+			foreach (string file in Directory.GetFiles(dataDir, "*.dat", SearchOption.AllDirectories))
+				if (!file.EndsWith("account.dat"))
+					File.WriteAllText(file, "unreadable");
+			Assert.Equal("Alice", Open().Messenger.AccountMan.Profile.AccountInfo.NickName);
+		}
+
+		[Fact]
+		public void AContactFoundOnTheNetworkIsAddedWritesAndSeesTheState() {
+			FormMain main = Open();
+			Guid alice = CreateAccount("Alice").Guid;
+			Node b = Node.Create();
+			try {
+				b.Start(true, true, 0);
+				b.AddPeer(5777);
+				Assert.True(Util.WaitFor(() => Util.IsActive(main.UnetMan, b.MyGuid), 30));
+				b.CreateAccount("Bob");
+				Click(main, 0, 2);
+				Assert.True(Util.WaitFor(() => main.UsersView.Items.Count == 1, 20));
+				main.UsersView.Items[0].Selected = true;
+				Click(main, 2, 1);
+				Assert.Equal("Bob (Online)", main.ContactsView.Items[0].Text);
+				main.ContactsView.Items[0].Selected = true;
+				Click(main, 1, 2);
+				Assert.Equal("Account info of Bob", Find<FormAccountInfo>().Text);
+
+				Assert.True(Util.WaitFor(() => b.SendMessage(alice, "hi Alice"), 20));
+				FormReceivedMessage received = null;
+				Assert.True(Util.WaitFor(() => (received = Find<FormReceivedMessage>()) != null, 20));
+				Assert.Contains("hi Alice", received.TextBox.Text);
+				Click(main, 1, 1);
+				Assert.Contains("Bob: hi Alice", Find<FormHistory>().TextBox.Text);
+
+				((ToolStripMenuItem)((ToolStripMenuItem)main.MenuBar.Items[0]).DropDownItems[3]).DropDownItems[2].PerformClick();
+				Assert.True(Util.WaitFor(() => b.StateOf(alice) == AccountState.Away, 20));
+			} finally {
+				b.Stop();
+			}
+		}
+
+		[Fact]
+		public void OutMessageShowsTheLogWithTheText() {
+			Open();
+			AppClass.OutMessage("network trouble");
+			Assert.True(Util.WaitFor(() => FormLog.s_FormLog.Visible && FormLog.s_FormLog.Terminal.Text.Contains("network trouble"), 10));
+		}
+	}
+}
