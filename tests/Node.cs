@@ -43,6 +43,17 @@ namespace Tests {
 			unetMan.AddLiveEntry(new IPEndPoint(IPAddress.Parse("127.0.0.1"), port));
 		}
 
+		/// <summary>
+		/// Whether the peer at this port came from the web peer list.
+		/// </summary>
+		public bool IsServerPeer(int port) {
+			lock (unetMan.PeerMan)
+				foreach (Peer p in unetMan.PeerMan.Peers)
+					if (p.IsServer && p.TcpEndPoint.Port == port)
+						return true;
+			return false;
+		}
+
 		public bool IsActive(Guid id) {
 			return Util.IsActive(unetMan, id);
 		}

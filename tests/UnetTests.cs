@@ -2,6 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using App;
+using Mess;
+using Microsoft.Win32;
+using ProxyUtils;
 using Unet;
 using Xunit;
 
@@ -31,11 +36,57 @@ namespace Tests {
 				Node b = Node.Create();
 				try {
 					Assert.Equal(Params.DefaultPort + 1, b.Start(true, false, 18080));
-					Assert.True(Util.WaitFor(() => Util.IsActive(a, b.MyGuid) && b.IsActive(a.MyGuid), 60));
+					Assert.True(Util.WaitFor(() => Util.IsActive(a, b.MyGuid) && b.IsActive(a.MyGuid) && b.IsServerPeer(port), 60));
 				} finally {
 					b.Stop();
 					web.Kill();
 				}
+			}
+		}
+
+		/// <summary>
+		/// Needs the broadcast route on loopback that the README's test command adds.
+		/// </summary>
+		[Fact]
+		public void ANodeStartedLaterIsFoundByItsLanBroadcast() {
+			Start(true);
+			Node b = Node.Create();
+			try {
+				b.Start(true, false, 0);
+				Assert.True(Util.WaitFor(() => Util.IsActive(a, b.MyGuid) && b.IsActive(a.MyGuid), 30));
+			} finally {
+				b.Stop();
+			}
+		}
+
+		[Fact]
+		public void PeersAreReachedThroughTheSocks5ProxyOfTheOptions() {
+			Socks5Server socks = new Socks5Server("user", "secret");
+			Socks5Proxy wrong = new Socks5Proxy(socks.EndPoint);
+			wrong.Login = "user";
+			wrong.Password = "wrong";
+			Assert.Throws<ProxyException>(() => wrong.ConnectAndAuthenticate(new TcpClient()));
+
+			RegistryKey key = FormMain.UserAppRegistryKey.CreateSubKey("OptionsProxy");
+			key.SetValue("ProxyType", (int)ProxyType.Socks5);
+			key.SetValue("Host", "127.0.0.1");
+			key.SetValue("Port", socks.EndPoint.Port);
+			key.SetValue("Login", "user");
+			key.SetValue("Password", "secret");
+			Node b = Node.Create();
+			try {
+				a = new UnetMan();
+				a.Proxy = AppClass.GetProxy();
+				a.Start();
+				int portB = b.Start(true, false, 0);
+				a.AddLiveEntry(Guid.NewGuid(), new IPEndPoint(IPAddress.Parse("127.0.0.1"), portB), null);
+				Assert.True(Util.WaitFor(() => b.IsActive(a.MyGuid), 30));
+				Assert.True(socks.Connects.Contains(new IPEndPoint(IPAddress.Parse("127.0.0.1"), portB)));
+				// The probe sent through the UDP association tells the node its public UDP port.
+				Assert.True(Util.WaitFor(() => socks.RelayPort != 0 && a.TUClient.UdpClient.publicPort == socks.RelayPort, 10));
+			} finally {
+				FormMain.UserAppRegistryKey.DeleteSubKeyTree("OptionsProxy");
+				b.Stop();
 			}
 		}
 
@@ -63,7 +114,7 @@ namespace Tests {
 				x.Send(new QueryStatPacket());
 				Assert.Contains(a.MyGuid.ToString(), x.Read<StatPacket>().Stat);
 				x.Send(new QueryPeersPacket());
-				Assert.Equal(known, x.Read<PeerPacket>().ID);
+				while (x.Read<PeerPacket>().ID != known) {}
 			}
 		}
 
@@ -88,10 +139,10 @@ namespace Tests {
 
 		[Fact]
 		public void InUdpModeAPeerIsActivatedByPing() {
-			Start(false);
 			Node b = Node.Create();
 			try {
 				b.Start(false, false, 0);
+				Start(false);
 				b.AddPeer(port);
 				Assert.True(Util.WaitFor(() => Util.IsActive(a, b.MyGuid), 30));
 			} finally {

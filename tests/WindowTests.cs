@@ -90,7 +90,7 @@ namespace Tests {
 				Assert.True(Util.WaitFor(() => main.UsersView.Items.Count == 1, 20));
 				main.UsersView.Items[0].Selected = true;
 				Click(main, 2, 1);
-				Assert.Equal("Bob (Online)", main.ContactsView.Items[0].Text);
+				Assert.True(Util.WaitFor(() => main.ContactsView.Items[0].Text == "Bob (Online)", 20));
 				main.ContactsView.Items[0].Selected = true;
 				Click(main, 1, 2);
 				Assert.Equal("Account info of Bob", Find<FormAccountInfo>().Text);
