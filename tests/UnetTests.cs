@@ -138,13 +138,23 @@ namespace Tests {
 		}
 
 		[Fact]
-		public void InUdpModeAPeerIsActivatedByPing() {
+		public void InUdpModeANewPeerIsPingedFirstAndActivatedByPing() {
 			Node b = Node.Create();
 			try {
 				b.Start(false, false, 0);
 				Start(false);
+				using (UdpClient raw = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.1"), 0))) {
+					a.AddLiveEntry(Guid.NewGuid(), null, (IPEndPoint)raw.Client.LocalEndPoint);
+					a.Relay(new QueryTimePacket());
+					IPEndPoint from = null;
+					Msg first = new Msg();
+					first.Read(new BinaryReader(new MemoryStream(raw.Receive(ref from))));
+					Assert.IsType<PingPacket>(first.ToPacket());
+				}
 				b.AddPeer(port);
-				Assert.True(Util.WaitFor(() => Util.IsActive(a, b.MyGuid), 30));
+				// The one that hears of the other by a ping first learns its Guid; the other may know it
+				// from its broadcast.
+				Assert.True(Util.WaitFor(() => Util.IsActive(a, b.MyGuid) || b.IsActive(a.MyGuid), 30));
 			} finally {
 				b.Stop();
 			}

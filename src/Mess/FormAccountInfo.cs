@@ -44,8 +44,8 @@ public class FormAccountInfo : Form {
 		FlowLayoutPanel buttons = new FlowLayoutPanel();
 		buttons.AutoSize = true;
 		if (editable)
-			AddButton(buttons, "&OK", new EventHandler(OnOK));
-		AddButton(buttons, editable ? "&Cancel" : "&Close", new EventHandler(OnCancel));
+			FormText.AddButton(buttons, "&OK", new EventHandler(OnOK));
+		FormText.AddButton(buttons, editable ? "&Cancel" : "&Close", new EventHandler(OnCancel));
 		table.Controls.Add(buttons);
 		table.SetColumnSpan(buttons, 2);
 		Controls.Add(table);
@@ -59,13 +59,6 @@ public class FormAccountInfo : Form {
 		control.Width = 220;
 		table.Controls.Add(label);
 		table.Controls.Add(control);
-	}
-
-	static void AddButton(FlowLayoutPanel buttons, string text, EventHandler onClick) {
-		Button button = new Button();
-		button.Text = text;
-		button.Click += onClick;
-		buttons.Controls.Add(button);
 	}
 
 	/// <summary>

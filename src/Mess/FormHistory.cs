@@ -6,7 +6,7 @@ public class FormHistory : FormText {
 
 	public FormHistory(ContactInfo ci) : base("History of " + ci.NickName, true) {
 		contactInfo = ci;
-		AddButton("&Close", new EventHandler(OnClose));
+		AddButton(Buttons, "&Close", new EventHandler(OnClose));
 		Fill();
 	}
 

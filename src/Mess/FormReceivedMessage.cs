@@ -9,8 +9,8 @@ public class FormReceivedMessage : FormText {
 
 	public FormReceivedMessage(ContactInfo ci) : base("Message from " + ci.NickName, true) {
 		contactInfo = ci;
-		AddButton("&Close", new EventHandler(OnClose));
-		AddButton("&Reply", new EventHandler(OnReply));
+		AddButton(Buttons, "&Close", new EventHandler(OnClose));
+		AddButton(Buttons, "&Reply", new EventHandler(OnReply));
 		ShowUnread();
 	}
 

@@ -6,7 +6,7 @@ public class FormSendMessage : FormText {
 
 	public FormSendMessage(ContactInfo ci) : base("Send message to " + ci.NickName, false) {
 		contactInfo = ci;
-		AddButton("&Send", new EventHandler(OnSend));
+		AddButton(Buttons, "&Send", new EventHandler(OnSend));
 	}
 
 	void OnSend(object sender, EventArgs e) {

@@ -9,7 +9,7 @@ namespace Mess {
 /// </summary>
 public class FormText : Form {
 	internal TextBox TextBox = new TextBox();
-	FlowLayoutPanel buttons = new FlowLayoutPanel();
+	internal FlowLayoutPanel Buttons = new FlowLayoutPanel();
 
 	public FormText(string title, bool readOnly) {
 		Text = title;
@@ -18,19 +18,18 @@ public class FormText : Form {
 		TextBox.ReadOnly = readOnly;
 		TextBox.ScrollBars = ScrollBars.Vertical;
 		TextBox.Dock = DockStyle.Fill;
-		buttons.Dock = DockStyle.Bottom;
-		buttons.FlowDirection = FlowDirection.RightToLeft;
-		buttons.AutoSize = true;
+		Buttons.Dock = DockStyle.Bottom;
+		Buttons.FlowDirection = FlowDirection.RightToLeft;
+		Buttons.AutoSize = true;
 		Controls.Add(TextBox);
-		Controls.Add(buttons);
+		Controls.Add(Buttons);
 	}
 
-	internal Button AddButton(string text, EventHandler onClick) {
+	internal static void AddButton(Control buttons, string text, EventHandler onClick) {
 		Button button = new Button();
 		button.Text = text;
 		button.Click += onClick;
 		buttons.Controls.Add(button);
-		return button;
 	}
 
 	internal void OnClose(object sender, EventArgs e) {

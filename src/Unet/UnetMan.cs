@@ -63,6 +63,8 @@ namespace Unet {
 						throw;
 					}
 				}
+			// Peers made active before the port was bound are pinged now.
+			Relay(new PingPacket());
 			ThreadMan.Add(new MsgExecutor());
 			ThreadMan.Add(new WebExecutor());
 			for (int i=0; i<Params.NumPeers; i++)
@@ -102,6 +104,7 @@ namespace Unet {
 			}
 
 		public void PreProcess(Msg m) {
+			// TTL, hops, version, Guid and length come before the data.
 			int n = 21 + m.Data.Length;
 			ReceivedBytes += n;
 			TimeLastReceived = DateTime.Now;
@@ -168,9 +171,13 @@ namespace Unet {
 			lock (PeerMan) {
 				Peer peer = PeerMan.GetPeer(id, t, u, true);
 				peer.MakeGood();
-				// In UDP mode nothing else pings a peer never heard from: made active, MsgExecutor does.
-				if (!UseTcp && peer.TimeLastReceived == DateTime.MinValue && id != MyGuid && !peer.My)
+				// In UDP mode nothing else pings a peer never heard from: it is made active and
+				// pinged at once, so that it knows this node before anything is relayed to it.
+				if (!UseTcp && peer.TimeLastReceived == DateTime.MinValue && id != MyGuid && !peer.My) {
 					peer.Activate();
+					if (TUClient.UdpClient.Client.IsBound)
+						peer.Send(new PingPacket());
+					}
 				return peer;
 				}
 			}
