@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using App;
 using Mess;
 using Microsoft.Win32;
@@ -91,10 +92,15 @@ namespace Tests {
 		}
 
 		[Fact]
-		public void AConnectionToTheOwnGuidIsRefusedAndThePeerMarkedBad() {
+		public void ConnectionsToTheOwnGuidOrASecondOneAreRefused() {
 			Start(true);
 			using (RawPeer self = new RawPeer(port, a.MyGuid))
 				Assert.Equal("HTTP/1.0 400", self.Status);
+			using (RawPeer x = new RawPeer(port)) {
+				Assert.True(Util.WaitFor(() => Util.IsActive(a, x.Guid), 10));
+				using (RawPeer second = new RawPeer(port, x.Guid))
+					Assert.Equal("HTTP/1.0 400", second.Status);
+			}
 			Peer peer = a.AddLiveEntry(new IPEndPoint(IPAddress.Parse("127.0.0.2"), port));
 			Assert.True(Util.WaitFor(() => peer.Bad, 30));
 			Assert.False(Util.IsActive(a, a.MyGuid));
@@ -138,10 +144,10 @@ namespace Tests {
 		}
 
 		[Fact]
-		public void InUdpModeANewPeerIsPingedFirstAndActivatedByPing() {
+		public void InUdpModeANewPeerIsPingedFirstAndKeptActiveByPings() {
 			Node b = Node.Create();
 			try {
-				b.Start(false, false, 0);
+				int portB = b.Start(false, false, 0);
 				Start(false);
 				using (UdpClient raw = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.1"), 0))) {
 					a.AddLiveEntry(Guid.NewGuid(), null, (IPEndPoint)raw.Client.LocalEndPoint);
@@ -152,9 +158,10 @@ namespace Tests {
 					Assert.IsType<PingPacket>(first.ToPacket());
 				}
 				b.AddPeer(port);
-				// The one that hears of the other by a ping first learns its Guid; the other may know it
-				// from its broadcast.
-				Assert.True(Util.WaitFor(() => Util.IsActive(a, b.MyGuid) || b.IsActive(a.MyGuid), 30));
+				// A peer not heard from for three ping periods is dropped: only B's pings keep it.
+				Thread.Sleep(3 * Params.PingPeriod * 1000 + 2000);
+				lock (a.PeerMan)
+					Assert.Contains(a.PeerMan.ActivePeers.ToArray(), p => ((Peer)p).UdpEndPoint != null && ((Peer)p).UdpEndPoint.Port == portB);
 			} finally {
 				b.Stop();
 			}

@@ -110,6 +110,19 @@ namespace Tests {
 		}
 
 		[Fact]
+		public void AnAccountRecordSignedWithAnotherKeyIsRefused() {
+			Open();
+			AccountInfo alice = CreateAccount("Alice"), forged = new AccountInfo();
+			forged.CopyFrom(alice);
+			forged.NickName = "Mallory";
+			CryptoKeys keys = Cryptor.GenerateKeys();
+			forged.PublicKey = keys.PublicKey;
+			forged.Signature = Cryptor.Sign(keys.PrivateKey, forged.CreateData());
+			Assert.Equal("Invalid signature", Assert.Throws<Exception>(() => new SignedPacket(forged).Process(Mess.Messenger.Instance)).Message);
+			Assert.Equal("Alice", alice.NickName);
+		}
+
+		[Fact]
 		public void OutMessageShowsTheLogWithTheText() {
 			Open();
 			AppClass.OutMessage("network trouble");
