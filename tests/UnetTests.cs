@@ -25,7 +25,8 @@ namespace Tests {
 		}
 
 		public void Dispose() {
-			a.Stop();
+			if (a != null)
+				a.Stop();
 		}
 
 		[Fact]
@@ -60,18 +61,16 @@ namespace Tests {
 			}
 		}
 
-		[Fact]
-		public void PeersAreReachedThroughTheSocks5ProxyOfTheOptions() {
-			Socks5Server socks = new Socks5Server("user", "secret");
-			Socks5Proxy wrong = new Socks5Proxy(socks.EndPoint);
-			wrong.Login = "user";
-			wrong.Password = "wrong";
-			Assert.Throws<ProxyException>(() => wrong.ConnectAndAuthenticate(new TcpClient()));
-
+		[Theory]
+		[InlineData(ProxyType.Socks5)]
+		[InlineData(ProxyType.Socks4)]
+		[InlineData(ProxyType.Http)]
+		public void PeersAreReachedThroughTheProxyOfTheOptions(ProxyType type) {
+			ProxyServer proxy = new ProxyServer("user", "secret");
 			RegistryKey key = FormMain.UserAppRegistryKey.CreateSubKey("OptionsProxy");
-			key.SetValue("ProxyType", (int)ProxyType.Socks5);
+			key.SetValue("ProxyType", (int)type);
 			key.SetValue("Host", "127.0.0.1");
-			key.SetValue("Port", socks.EndPoint.Port);
+			key.SetValue("Port", proxy.EndPoint.Port);
 			key.SetValue("Login", "user");
 			key.SetValue("Password", "secret");
 			Node b = Node.Create();
@@ -82,13 +81,60 @@ namespace Tests {
 				int portB = b.Start(true, false, 0);
 				a.AddLiveEntry(Guid.NewGuid(), new IPEndPoint(IPAddress.Parse("127.0.0.1"), portB), null);
 				Assert.True(Util.WaitFor(() => b.IsActive(a.MyGuid), 30));
-				Assert.True(socks.Connects.Contains(new IPEndPoint(IPAddress.Parse("127.0.0.1"), portB)));
-				// The probe sent through the UDP association tells the node its public UDP port.
-				Assert.True(Util.WaitFor(() => socks.RelayPort != 0 && a.TUClient.UdpClient.publicPort == socks.RelayPort, 10));
+				Assert.True(proxy.Connects.Contains(new IPEndPoint(IPAddress.Parse("127.0.0.1"), portB)));
+				// A question goes to B over the proxied connection and B's answer comes back on it.
+				a.Relay(new QueryTimePacket());
+				Assert.True(Util.WaitFor(() => a.UnetDateTime != DateTime.MinValue, 10));
 			} finally {
 				FormMain.UserAppRegistryKey.DeleteSubKeyTree("OptionsProxy");
 				b.Stop();
 			}
+		}
+
+		[Fact]
+		public void TheSocks5UdpAssociationFindsThePublicPortAndUnwrapsWhatComesThroughIt() {
+			ProxyServer proxy = new ProxyServer("user", "secret");
+			Socks5Proxy socks5 = new Socks5Proxy(proxy.EndPoint);
+			socks5.Login = "user";
+			socks5.Password = "secret";
+			a = new UnetMan();
+			a.Proxy = socks5;
+			a.Start();
+			// The probe sent through the association tells the node its public UDP port.
+			Assert.True(Util.WaitFor(() => proxy.RelayPort != 0 && a.TUClient.UdpClient.publicPort == proxy.RelayPort, 10));
+			using (UdpClient raw = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.1"), 0))) {
+				a.AddLiveEntry(Guid.NewGuid(), null, (IPEndPoint)raw.Client.LocalEndPoint);
+				raw.Client.ReceiveTimeout = 10000;
+				MemoryStream ms = new MemoryStream();
+				new QueryTimePacket().ToMsg().Write(new BinaryWriter(ms));
+				raw.Send(ms.ToArray(), (int)ms.Length, new IPEndPoint(IPAddress.Parse("127.0.0.1"), proxy.RelayPort));
+				// The relay wraps the query; the answer goes to the sender its header names.
+				for (Msg m = null; !(m != null && m.ToPacket() is TimePacket); ) {
+					IPEndPoint from = null;
+					m = new Msg();
+					m.Read(new BinaryReader(new MemoryStream(raw.Receive(ref from))));
+				}
+			}
+		}
+
+		[Fact]
+		public void ProxyRefusalsThrowTheirExceptions() {
+			ProxyServer proxy = new ProxyServer("user", "secret");
+			Socks5Proxy wrong = new Socks5Proxy(proxy.EndPoint);
+			wrong.Login = "user";
+			wrong.Password = "wrong";
+			Assert.Throws<ProxyException>(() => wrong.ConnectAndAuthenticate(new TcpClient()));
+			Socks4Proxy socks4 = new Socks4Proxy();
+			socks4.HostPort = new HostPort(proxy.EndPoint);
+			Assert.Throws<ProxyException>(() => socks4.ConnectAndAuthenticate(new TcpClient(), new HostPort(new IPEndPoint(IPAddress.Loopback, 1))));
+
+			Type[] expected = {typeof(Socks5GeneralFailureException), typeof(Socks5NotAllowedByRulesetException), typeof(Socks5NetworkUnreachableException),
+				typeof(Socks5HostUnreachableException), typeof(Socks5RefusedException), typeof(Socks5TTLExpiredException),
+				typeof(Socks5CommandNotSupportedException), typeof(Socks5AddressTypeNotSupportedException), typeof(Socks5Exception)};
+			for (int code = 1; code <= expected.Length; code++)
+				Assert.IsType(expected[code - 1], Record.Exception(() => wrong.ReadReply(new BinaryReader(new MemoryStream(new byte[] {5, (byte)code, 0, 1})))));
+			Assert.IsType<Socks5Exception>(Record.Exception(() => wrong.ReadReply(new BinaryReader(new MemoryStream(new byte[] {4, 0, 0, 1})))));
+			Assert.Equal("127.0.0.1:5777", wrong.ReadReply(new BinaryReader(new MemoryStream(new byte[] {5, 0, 0, 1, 127, 0, 0, 1, 0x16, 0x91}))).ToString());
 		}
 
 		[Fact]

@@ -41,7 +41,7 @@ namespace ProxyUtils {
 					ep = Socks5Proxy.ReadUdpRequest(br).GetEndPoint();
 					bf = br.ReadBytes((int)(ms.Length - ms.Position));
 					}
-				Client.Received(bf, ep2);
+				Client.Received(bf, (IPEndPoint)ep);
 				}
 			}	
 		}

@@ -236,7 +236,7 @@ namespace ProxyUtils
                 case 0:
                     break;
                 case 1:
-                    throw new ProxyException();
+                    throw new Socks5GeneralFailureException();
                 case 2:
                     throw new Socks5NotAllowedByRulesetException();
                 case 3:

@@ -3,20 +3,22 @@ using System.Collections;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 
 namespace Tests {
 	/// <summary>
-	/// A SOCKS5 server on loopback for the tests: user name and password, CONNECT, BIND and UDP
-	/// ASSOCIATE.
+	/// A proxy on loopback for the tests, told by the first byte: SOCKS4 CONNECT; SOCKS5 with user
+	/// name and password, CONNECT, BIND and UDP ASSOCIATE; else an HTTP request line naming the
+	/// whole URL, whose request goes on to that host and port.
 	/// </summary>
-	public class Socks5Server {
+	public class ProxyServer {
 		TcpListener listener = new TcpListener(IPAddress.Parse("127.0.0.1"), 0);
 		string login, password;
 		public ArrayList Connects = ArrayList.Synchronized(new ArrayList());
 		public int RelayPort;
 
-		public Socks5Server(string login, string password) {
+		public ProxyServer(string login, string password) {
 			this.login = login;
 			this.password = password;
 			listener.Start();
@@ -37,11 +39,47 @@ namespace Tests {
 			w.Write(new byte[] {(byte)(ep.Port >> 8), (byte)ep.Port});
 		}
 
+		TcpClient Connect(IPEndPoint target) {
+			TcpClient t = new TcpClient();
+			t.Connect(target);
+			Connects.Add(target);
+			return t;
+		}
+
+		static void Pipe(Stream s, TcpClient t) {
+			Run(() => t.GetStream().CopyTo(s));
+			s.CopyTo(t.GetStream());
+		}
+
 		void Serve(TcpClient client) {
 			Stream s = client.GetStream();
 			BinaryReader r = new BinaryReader(s);
 			BinaryWriter w = new BinaryWriter(s);
-			r.ReadBytes(r.ReadBytes(2)[1]);
+			int version = s.ReadByte();
+			if (version == 4) {
+				byte[] request = r.ReadBytes(7);
+				while (r.ReadByte() != 0) {}
+				TcpClient t = null;
+				try {
+					t = Connect(new IPEndPoint(new IPAddress(new byte[] {request[3], request[4], request[5], request[6]}), request[1] << 8 | request[2]));
+				} catch (SocketException) {}
+				w.Write(new byte[] {0, (byte)(t != null ? 90 : 91), 0, 0, 0, 0, 0, 0});
+				if (t != null)
+					Pipe(s, t);
+				return;
+			}
+			if (version != 5) {
+				string head = (char)version + Utils.Ut.ReadOneLineFromStream(s) + "\r\n", line;
+				while ((line = Utils.Ut.ReadOneLineFromStream(s)) != "")
+					head += line + "\r\n";
+				string[] hostPort = head.Split(' ')[1].Substring(7).Split(':');
+				TcpClient t = Connect(new IPEndPoint(IPAddress.Parse(hostPort[0]), int.Parse(hostPort[1])));
+				byte[] data = Encoding.ASCII.GetBytes(head + "\r\n");
+				t.GetStream().Write(data, 0, data.Length);
+				Pipe(s, t);
+				return;
+			}
+			r.ReadBytes(r.ReadByte());
 			w.Write(new byte[] {5, 2});
 			r.ReadByte();
 			bool ok = new string(r.ReadChars(r.ReadByte())) == login & new string(r.ReadChars(r.ReadByte())) == password;
@@ -53,12 +91,9 @@ namespace Tests {
 			byte cmd = r.ReadBytes(4)[1];
 			IPEndPoint target = new IPEndPoint(new IPAddress(r.ReadBytes(4)), r.ReadByte() << 8 | r.ReadByte());
 			if (cmd == 1) {
-				TcpClient t = new TcpClient();
-				t.Connect(target);
-				Connects.Add(target);
+				TcpClient t = Connect(target);
 				Reply(w, (IPEndPoint)t.Client.LocalEndPoint);
-				Run(() => t.GetStream().CopyTo(s));
-				s.CopyTo(t.GetStream());
+				Pipe(s, t);
 			} else if (cmd == 2) {
 				TcpListener bound = new TcpListener(IPAddress.Parse("127.0.0.1"), 0);
 				bound.Start();
