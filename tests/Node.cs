@@ -105,6 +105,16 @@ namespace Tests {
 			return true;
 		}
 
+		/// <summary>
+		/// The packet in the next datagram.
+		/// </summary>
+		public static Packet Receive(UdpClient udp) {
+			IPEndPoint from = null;
+			Msg m = new Msg();
+			m.Read(new BinaryReader(new MemoryStream(udp.Receive(ref from))));
+			return m.ToPacket();
+		}
+
 		public static string NewDataDir() {
 			string dir = Path.Combine(Path.GetTempPath(), "mess-tests-" + Guid.NewGuid());
 			Directory.CreateDirectory(dir);

@@ -69,12 +69,10 @@ namespace Tests {
 				return;
 			}
 			if (version != 5) {
-				string head = (char)version + Utils.Ut.ReadOneLineFromStream(s) + "\r\n", line;
-				while ((line = Utils.Ut.ReadOneLineFromStream(s)) != "")
-					head += line + "\r\n";
+				string head = (char)version + Utils.Ut.ReadOneLineFromStream(s) + "\r\n" + Utils.Ut.ReadHttpHeader(s);
 				string[] hostPort = head.Split(' ')[1].Substring(7).Split(':');
 				TcpClient t = Connect(new IPEndPoint(IPAddress.Parse(hostPort[0]), int.Parse(hostPort[1])));
-				byte[] data = Encoding.ASCII.GetBytes(head + "\r\n");
+				byte[] data = Encoding.ASCII.GetBytes(head);
 				t.GetStream().Write(data, 0, data.Length);
 				Pipe(s, t);
 				return;

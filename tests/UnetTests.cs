@@ -109,11 +109,7 @@ namespace Tests {
 				new QueryTimePacket().ToMsg().Write(new BinaryWriter(ms));
 				raw.Send(ms.ToArray(), (int)ms.Length, new IPEndPoint(IPAddress.Parse("127.0.0.1"), proxy.RelayPort));
 				// The relay wraps the query; the answer goes to the sender its header names.
-				for (Msg m = null; !(m != null && m.ToPacket() is TimePacket); ) {
-					IPEndPoint from = null;
-					m = new Msg();
-					m.Read(new BinaryReader(new MemoryStream(raw.Receive(ref from))));
-				}
+				while (!(Util.Receive(raw) is TimePacket)) {}
 			}
 		}
 
@@ -198,10 +194,7 @@ namespace Tests {
 				using (UdpClient raw = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.1"), 0))) {
 					a.AddLiveEntry(Guid.NewGuid(), null, (IPEndPoint)raw.Client.LocalEndPoint);
 					a.Relay(new QueryTimePacket());
-					IPEndPoint from = null;
-					Msg first = new Msg();
-					first.Read(new BinaryReader(new MemoryStream(raw.Receive(ref from))));
-					Assert.IsType<PingPacket>(first.ToPacket());
+					Assert.IsType<PingPacket>(Util.Receive(raw));
 				}
 				b.AddPeer(port);
 				// A peer not heard from for three ping periods is dropped: only B's pings keep it.
