@@ -61,6 +61,28 @@ namespace Tests {
 			}
 		}
 
+		/// <summary>
+		/// As after a restart while the other node keeps running: this node holds the other's Guid
+		/// from its saved peers, learnt when the other connected to it and so with no end point,
+		/// and connects through the Peer that the peer list gives for the other's end point.
+		/// </summary>
+		[Fact]
+		public void AConnectionMadeThroughAnotherPeerCarriesWhatIsRelayedToTheAnsweredGuid() {
+			Node b = Node.Create();
+			try {
+				IPEndPoint ep = new IPEndPoint(IPAddress.Parse("127.0.0.1"), b.Start(true, false, 0));
+				a = new UnetMan();
+				a.AddLiveEntry(b.MyGuid, null, null);
+				a.AddLiveEntry(ep);
+				a.Start();
+				Assert.True(Util.WaitFor(() => b.IsActive(a.MyGuid), 30));
+				a.Relay(new QueryTimePacket());
+				Assert.True(Util.WaitFor(() => a.UnetDateTime != DateTime.MinValue, 10));
+			} finally {
+				b.Stop();
+			}
+		}
+
 		[Theory]
 		[InlineData(ProxyType.Socks5)]
 		[InlineData(ProxyType.Socks4)]

@@ -122,6 +122,36 @@ namespace Tests {
 			Assert.Equal("Alice", alice.NickName);
 		}
 
+		/// <summary>
+		/// Both accounts are quiet past the ping limit and get pinged; one answers with its signed
+		/// state. Their times are then moved back past the 20 s limit.
+		/// </summary>
+		[Fact]
+		public void AnAccountThatAnsweredItsPingStaysOnlineAndOneThatDidNotTurnsOffline() {
+			Open();
+			CreateAccount("Alice");
+			Mess.Messenger mess = Mess.Messenger.Instance;
+			CryptoKeys keys = Cryptor.GenerateKeys();
+			AccountInfo answered = new AccountInfo(), silent = new AccountInfo();
+			answered.PublicKey = keys.PublicKey;
+			foreach (AccountInfo ai in new AccountInfo[] {answered, silent}) {
+				ai.AccountState = AccountState.Online;
+				ai.TimeLastReceived = DateTime.Now.AddSeconds(-15);
+				mess.AccountMan.HtAccount[ai.Guid] = new DataForAccount(ai);
+			}
+			new QueryAccountStatePacket(answered).Process(mess);
+			Assert.True(answered.Pinged && silent.Pinged);
+
+			SignedPacket answer = new SignedPacket();
+			answer.GuidFrom = answered.Guid;
+			answer.Signature = Cryptor.Sign(keys.PrivateKey, answer.Data = Utils.Ut.ToArray(new StateData(AccountState.Online)));
+			answer.Process(mess);
+			answered.TimeLastReceived = silent.TimeLastReceived = DateTime.Now.AddSeconds(-25);
+			new QueryAccountStatePacket(answered).Process(mess);
+			Assert.Equal(AccountState.Online, answered.AccountState);
+			Assert.Equal(AccountState.Offline, silent.AccountState);
+		}
+
 		[Fact]
 		public void OutMessageShowsTheLogWithTheText() {
 			Open();

@@ -98,8 +98,9 @@ class SignedPacket : MessengerPacket {
 
 			AccountInfo ai = data.AccountInfo;
 			// Set before verification, so even a packet that later fails the signature check
-			// updates this time.
+			// updates this time, and the account is no longer waiting for a ping answer.
 			ai.TimeLastReceived = DateTime.Now;
+			ai.Pinged = false;
 
             if (!Cryptor.Verify(ai.PublicKey, Data, Signature))
 				throw new Exception("Invalid signature");

@@ -122,9 +122,14 @@ namespace Unet {
 						WebHeaderCollection headers;
 						try {
 							state = 3;
+							Peer picked = peer;
 							peer = GuidFromHeaders(
 								headers = UnetMan.Instance.TUClient.TcpClient.ConnectGet(TcpClient, peer.TcpEndPoint, hs),
 								peer);
+							lock (UnetMan.Instance.PeerMan) {
+								picked.TcpConnection = null;
+								peer.TcpConnection = this;
+								}
 							}
 						catch (Exception) {
 							state = 4;
