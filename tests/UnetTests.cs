@@ -113,6 +113,43 @@ namespace Tests {
 			}
 		}
 
+		/// <summary>
+		/// Default connects directly through the IeProxy, Direct without a proxy.
+		/// </summary>
+		[Theory]
+		[InlineData(ProxyType.Default)]
+		[InlineData(ProxyType.Direct)]
+		public void AnOutgoingConnectionNamesItsPeerAndIsClosedWhenThePeerCloses(ProxyType type) {
+			FormMain.UserAppRegistryKey.CreateSubKey("OptionsProxy").SetValue("ProxyType", (int)type);
+			TcpListener listener = new TcpListener(IPAddress.Parse("127.0.0.1"), 0);
+			listener.Start();
+			try {
+				IPEndPoint ep = (IPEndPoint)listener.LocalEndpoint;
+				a = new UnetMan();
+				a.Proxy = AppClass.GetProxy();
+				a.Start();
+				a.AddLiveEntry(Guid.NewGuid(), ep, null);
+				Assert.True(Util.WaitFor(() => listener.Pending(), 30));
+				using (Socket peer = listener.AcceptSocket()) {
+					peer.ReceiveTimeout = 10000;
+					NetworkStream stm = new NetworkStream(peer);
+					Assert.Equal("POST http://" + ep + " HTTP/1.1", Utils.Ut.ReadOneLineFromStream(stm));
+					Utils.Ut.ReadHttpHeader(stm);
+					Guid guid = Guid.NewGuid();
+					byte[] answer = System.Text.Encoding.ASCII.GetBytes("HTTP/1.0 200\r\nUnet-Guid: " + guid + "\r\n\r\n");
+					stm.Write(answer, 0, answer.Length);
+					Assert.True(Util.WaitFor(() => Util.IsActive(a, guid), 10));
+					// Once this end stops sending, the node closes its socket: what it still sends
+					// is followed by the end of the stream.
+					peer.Shutdown(SocketShutdown.Send);
+					while (stm.Read(new byte[256], 0, 256) > 0) {}
+				}
+			} finally {
+				listener.Stop();
+				FormMain.UserAppRegistryKey.DeleteSubKeyTree("OptionsProxy");
+			}
+		}
+
 		[Fact]
 		public void TheSocks5UdpAssociationFindsThePublicPortAndUnwrapsWhatComesThroughIt() {
 			ProxyServer proxy = new ProxyServer("user", "secret");

@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
 using System.Windows.Forms;
 using App;
 using Crypto;
@@ -99,6 +101,12 @@ namespace Tests {
 				FormReceivedMessage received = null;
 				Assert.True(Util.WaitFor(() => (received = Find<FormReceivedMessage>()) != null, 20));
 				Assert.Contains("hi Alice", received.TextBox.Text);
+				// A message is known by its SHA-1 hash: the one received, and the one sent and held.
+				Assert.Equal(20, ((byte[])Assert.Single(main.Messenger.AccountMan.Profile.ReceivedHashes.Keys)).Length);
+				ContactInfo bob = (ContactInfo)main.Messenger.AccountMan.Profile.ContactList[0];
+				main.Messenger.SendMessage(bob, "hi Bob");
+				DictionaryEntry held = (DictionaryEntry)Assert.Single(((DataForAccount)main.Messenger.AccountMan.HtAccount[bob.AccountInfo.Guid]).HtData);
+				Assert.Equal(new SHA1Managed().ComputeHash((byte[])held.Value), (byte[])held.Key);
 				Click(main, 1, 1);
 				Assert.Contains("Bob: hi Alice", Find<FormHistory>().TextBox.Text);
 

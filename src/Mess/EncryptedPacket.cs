@@ -44,7 +44,7 @@ class EncryptedPacket : MessengerPacket {
 				dfa = (DataForAccount)mess.AccountMan.HtAccount[GuidTo];
 				if (dfa != null) {
 					SHA1 sha1 = new SHA1Managed();
-					byte[] h = sha1.TransformFinalBlock(Data, 0, Data.Length);
+					byte[] h = sha1.ComputeHash(Data);
 					// A hash mapped to null was already confirmed, so relaying stops there.
 					if (dfa.HtData.Contains(h)) {
 						if (dfa.HtData[h] == null)

@@ -224,10 +224,12 @@ public class Messenger : IDisposable {
 	public void AddToProfile(AccountInfo ai) {
 		if (AccountMan.Profile.AccountInfo == ai) 
 			return;
-		foreach (ContactInfo ci in AccountMan.Profile.ContactList) 
-			if (ci.AccountInfo == ai) 
-				return;
-		AccountMan.Profile.ContactList.Add(new ContactInfo(ai));
+		lock (this) {
+			foreach (ContactInfo ci in AccountMan.Profile.ContactList) 
+				if (ci.AccountInfo == ai) 
+					return;
+			AccountMan.Profile.ContactList.Add(new ContactInfo(ai));
+		}
 	}
 	public void DeleteFromProfile(ContactInfo ci) {
 		lock (this)

@@ -106,6 +106,8 @@ namespace App {
 					proxy.Login= o_opt_key.GetValue("Login", "").ToString();
 					proxy.Password= o_opt_key.GetValue("Password", "").ToString();
 				}
+				if (o_opt_key!=null)
+					o_opt_key.Close();
 			}
 			return proxy;			
 		}
@@ -132,7 +134,8 @@ namespace App {
 		public static bool GetUseTcp() {
 			// With no stored value this returns true; a value that is not an int throws on the
 			// cast.
-			return Convert.ToBoolean((int)UserAppRegistryKey.CreateSubKey("Options").GetValue("UseTcpOnly", 1));
+			using (RegistryKey o_opt_key= UserAppRegistryKey.CreateSubKey("Options"))
+				return Convert.ToBoolean((int)o_opt_key.GetValue("UseTcpOnly", 1));
 		}
 
 	}		

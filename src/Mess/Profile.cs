@@ -48,7 +48,7 @@ public class Profile {
 	/// </summary>
 	internal void Process(byte[] data, Messenger mess) {
 		SHA1 sha1 = new SHA1Managed();
-		byte[] hash = sha1.TransformFinalBlock(data, 0, data.Length);
+		byte[] hash = sha1.ComputeHash(data);
 		lock (mess) {
 			if (ReceivedHashes.Contains(hash)) 
 				mess.UnetMan.Relay(new SignedPacket(new ConfirmationData(hash)));

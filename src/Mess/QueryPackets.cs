@@ -55,13 +55,15 @@ class QueryAccountInfoPacket : MessengerPacket {
 	}
 	
 	/// <summary>
-	/// An empty Guid asks for every known account, answered in one packet each.
+	/// An empty Guid asks for every known account, answered in one packet each that holds a signed
+	/// record.
 	/// </summary>
 	internal override void Process(Messenger mess) {
 		lock (mess) {
 			if (Guid == Guid.Empty) {
 				foreach (DictionaryEntry entry in mess.AccountMan.HtAccount) {
-					mess.UnetMan.Relay(new SignedPacket(((DataForAccount)entry.Value).AccountInfo));
+					if (((DataForAccount)entry.Value).AccountInfo.Data != null)
+						mess.UnetMan.Relay(new SignedPacket(((DataForAccount)entry.Value).AccountInfo));
 				}
 			} else {
 				DataForAccount data = (DataForAccount)mess.AccountMan.HtAccount[Guid];

@@ -83,6 +83,9 @@ class SignedPacket : MessengerPacket {
 
 	internal override void Process(Messenger mess) {
 		FromData fromData = GetFromData();
+		// An unknown payload type is dropped, as UnetMan drops an unknown packet.
+		if (fromData == null)
+			return;
 		// Account info is the one payload that may arrive from an unknown sender, since it carries
 		// the key used to verify it.
 		if (!(fromData is AccountInfoData)) {

@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Net.Sockets;
 
 namespace ProxyUtils
 {
@@ -16,7 +17,10 @@ namespace ProxyUtils
             : base()
         {
             IPEndPoint ip = (IPEndPoint)ep;
-            HostAddress = new Ip4HostAddress(ip.Address);
+            if (ip.AddressFamily == AddressFamily.InterNetworkV6)
+                HostAddress = new Ip6HostAddress(ip.Address.GetAddressBytes());
+            else
+                HostAddress = new Ip4HostAddress(ip.Address);
             Port = (UInt16)ip.Port;
         }
 
@@ -33,6 +37,8 @@ namespace ProxyUtils
             IPAddress ip;
             if (HostAddress is DomainHostAddress)
                 ip = Dns.GetHostEntry(HostAddress.ToString()).AddressList[0];
+            else if (HostAddress is Ip6HostAddress)
+                ip = new IPAddress(((Ip6HostAddress)HostAddress).IP6);
             else
                 ip = ((Ip4HostAddress)HostAddress).ToIPAddress();
 

@@ -20,7 +20,7 @@ namespace ProxyUtils
             else
             {
                 client.Connect(hp.GetEndPoint());
-                WriteHTTPGet(client.GetStream(), null, headers);
+                WriteHTTPGet(client.GetStream(), hp, headers);
             }
 
         }

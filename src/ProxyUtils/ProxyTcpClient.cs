@@ -48,7 +48,7 @@ namespace ProxyUtils {
 				Proxy.ConnectHTTPGet(tc, new HostPort(ep), headers);
 			else {
 				tc.Connect(ep);
-				Proxy.WriteHTTPGet(tc.GetStream() , null, headers);
+				Proxy.WriteHTTPGet(tc.GetStream() , new HostPort(ep), headers);
 				}	
 			NetworkStream rd = tc.GetStream();
 			string[] ss = Ut.ReadOneLineFromStream(rd).Split(' ', '\t');

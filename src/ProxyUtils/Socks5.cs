@@ -79,6 +79,7 @@ namespace ProxyUtils
         internal Socks5Proxy Proxy;
         internal TcpClientEx udpAssociationClient;
         public byte[] RandomArray;
+        internal bool DetermineBindAddress;
 
         public Socket ReceiveSocket;
 
@@ -121,7 +122,8 @@ namespace ProxyUtils
             BinaryWriter w = new BinaryWriter(s);
 
             UdpEndPoint = Proxy.Cmd(udpAssociationClient, 3, new IPEndPoint(0, 0)).GetEndPoint();
-            ThreadMan.Add(new BindAddressDeterminer(this));
+            if (DetermineBindAddress)
+                ThreadMan.Add(new BindAddressDeterminer(this));
             Proxy.ReadReply(new BinaryReader(udpAssociationClient.GetStream()));
         }
 
@@ -183,6 +185,7 @@ namespace ProxyUtils
             b.ReceiveSocket = sock;
             b.SleepTime = 2000;
             b.Proxy = this;
+            b.DetermineBindAddress = determineBindAddress;
             ThreadMan.Add(b);
 
             return b;

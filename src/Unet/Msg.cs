@@ -29,7 +29,7 @@ namespace Unet
             Hops = r.ReadByte();
             Ver = r.ReadByte();
             Guid = Ut.ReadGuid(r);
-            int n = r.ReadInt16();
+            int n = r.ReadUInt16();
             Data = r.ReadBytes(n);
         }
 
@@ -45,7 +45,7 @@ namespace Unet
             }
             else
             {
-                w.Write((short)Data.Length);
+                w.Write((ushort)Data.Length);
                 w.Write(Data);
             }
             w.Flush();

@@ -139,7 +139,8 @@ namespace Unet {
 			
 						}
 					state = 5;
-					ReceiveLoop(TcpClient.GetStream(), peer);
+					if (peer != null)
+						ReceiveLoop(TcpClient.GetStream(), peer);
 					}				
 				}
 			catch (Exception) {
@@ -148,6 +149,8 @@ namespace Unet {
 			finally {
 				if (peer != null)
 					peer.TcpConnection = null;
+				if (TcpClient != null)
+					TcpClient.CloseEx();
 				TcpClient = null;
 				Connected = false;
 				}

@@ -23,8 +23,9 @@ namespace Unet
 			int i1=s.IndexOf(".");
 			r+= (ulong)ushort.Parse(s.Substring(0,i1))<<48;
 			int i2= s.IndexOf(".", i1+1);
-			if(i2!=-1)
-				r+= (ulong)ushort.Parse(s.Substring(i1+1, i2-i1-1))<<32;
+			if(i2==-1)
+				i2= s.Length;
+			r+= (ulong)ushort.Parse(s.Substring(i1+1, i2-i1-1))<<32;
 			return r;
 				
 		}
@@ -60,6 +61,7 @@ namespace Unet
 			settings.DtdProcessing= DtdProcessing.Ignore;
 			settings.XmlResolver= null;
 			XPathDocument doc= new XPathDocument(XmlReader.Create(responseStream, settings));
+			response.Close();
 			XPathNavigator nav = doc.CreateNavigator();
 			XPathNodeIterator iter= nav.Select(nav.Compile("/XML_DIZ_INFO/Program_Info/Program_Version"));
 			// MoveNext's result is not checked; if the node is missing, Current has no value to

@@ -22,9 +22,13 @@ namespace Unet {
 			Ut.Write(wr, ep);
 		byte[] bf = ms.ToArray();
 		ushort port = 5777;
-		for (int i=0; i<5; i++) 
-			Send(bf, bf.Length, new IPEndPoint(IPAddress.Parse("255.255.255.255"), port+i));						
-		Close();
+		try {
+			for (int i=0; i<5; i++) 
+				Send(bf, bf.Length, new IPEndPoint(IPAddress.Parse("255.255.255.255"), port+i));						
+			}
+		finally {
+			Close();
+			}
 		}
 	}
 
@@ -70,11 +74,12 @@ namespace Unet {
 	void ReadFrom(string url) {
 		bDownloaded = false;
 		try {
-			WebResponse response = UnetMan.RequestUrl(url);
-			StreamReader rd = new StreamReader(response.GetResponseStream());
-			string s;
-			while ((s = rd.ReadLine()) != null) 
-				UnetMan.Instance.AddLiveEntry(Ut.ParseHostPort(s)).IsServer = true;
+			using (WebResponse response = UnetMan.RequestUrl(url))
+			using (StreamReader rd = new StreamReader(response.GetResponseStream())) {
+				string s;
+				while ((s = rd.ReadLine()) != null) 
+					UnetMan.Instance.AddLiveEntry(Ut.ParseHostPort(s)).IsServer = true;
+				}
 			bDownloaded = true;
 			}	
 		catch (Exception) {
@@ -124,7 +129,7 @@ namespace Unet {
 
 					UnetMan.Instance.Relay(new PeerPacket(UnetMan.Instance.MyGuid, ep, epUdp));
 					try {
-						UnetMan.RequestUrl(url);
+						UnetMan.RequestUrl(url).Close();
 						}
 					catch (WebException) {
 						if (bStop)
