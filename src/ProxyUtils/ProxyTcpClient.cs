@@ -12,34 +12,34 @@ namespace ProxyUtils {
 
 		internal TcpListener TcpListener;
 
-		event ExceptionHandler d;
+		event ExceptionHandler onException;
 		public event ExceptionHandler OnException {
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			add {
-				d = (ExceptionHandler)Delegate.Combine(d, value);
+				onException += value;
 				}
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			remove {
-				d = (ExceptionHandler)Delegate.Remove(d, value);
+				onException -= value;
 				}
 			}
 			
 		public delegate void IncomingHandler(TcpClientEx client);
-		event IncomingHandler f;
+		event IncomingHandler onIncoming;
 		public event IncomingHandler OnIncoming {
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			add {
-				f = (IncomingHandler)Delegate.Combine(f, value);
+				onIncoming += value;
 				}
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			remove {
-				f = (IncomingHandler)Delegate.Remove(f, value);
+				onIncoming -= value;
 				}
 			}	
 
 		internal void Incoming(TcpClientEx client) {		
-			if (f != null)
-				f(client );
+			if (onIncoming != null)
+				onIncoming(client );
 			}
 
 
@@ -73,8 +73,8 @@ namespace ProxyUtils {
 			}
 
 		internal void ExceptionRaised(Exception e) {
-			if (d != null)
-				d(e);
+			if (onException != null)
+				onException(e);
 			}
 
 		public void SignalStop() {

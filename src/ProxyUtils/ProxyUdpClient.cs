@@ -77,15 +77,15 @@ namespace ProxyUtils {
 	public class ProxyUdpClient {
 		public Proxy Proxy;
 
-		event ExceptionHandler g;
+		event ExceptionHandler onException;
 		public event ExceptionHandler OnException {
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			add {
-				g = (ExceptionHandler)Delegate.Combine(g, value);
+				onException += value;
 				}
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			remove {
-				g = (ExceptionHandler)Delegate.Remove(g, value);
+				onException -= value;
 				}
 			}
 
@@ -108,26 +108,26 @@ namespace ProxyUtils {
 			}
 
 		public delegate void ReceivedHandler(byte[] ar, IPEndPoint ep);
-		event ReceivedHandler h;
+		event ReceivedHandler onReceived;
 		public event ReceivedHandler OnReceived {
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			add {
-				h = (ReceivedHandler)Delegate.Combine(h, value);
+				onReceived += value;
 				}
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			remove {
-				h = (ReceivedHandler)Delegate.Remove(h, value);
+				onReceived -= value;
 				}
 			}
 		
 		internal void Received(byte[] ar, IPEndPoint ep) {
-			if (h != null)
-				h(ar, ep);
+			if (onReceived != null)
+				onReceived(ar, ep);
 			}
 	
 		internal void ExceptionRaised(Exception e) {
-			if (g != null)
-				g(e);
+			if (onException != null)
+				onException(e);
 			}
 
 		internal Socks5UdpBind UdpBind;
