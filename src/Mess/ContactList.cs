@@ -66,7 +66,7 @@ namespace Mess
 		{
 			// An online peer quiet for over 10 seconds gets one ping; if nothing arrives by 20
 			// seconds since its last packet, it is marked offline.
-			DateTime timeNotInactive = DateTime.Now - TimeSpan.FromSeconds (10);
+			DateTime timeNotInactive = DateTime.Now - TimeSpan.FromSeconds (Params.MessengerPingTimeOut);
 			DateTime timeInactive = DateTime.Now - TimeSpan.FromSeconds (20);
 
 			// check all peer accounts

@@ -77,7 +77,7 @@ public class Messenger : IDisposable {
 					AccountMan.Profile.ContactList.RemoveAt(i);
 			}
 		// With 130 accounts, the 30 oldest are the candidates for removal.
-		for (int i=0; i<accInfos.Count-100; ++i) {
+		for (int i=0; i<accInfos.Count-Params.MaxSavedAccounts; ++i) {
 			AccountInfo ai = (AccountInfo)accInfos[i];
 			if (AccountMan.Profile != null) {
 				if (AccountMan.Profile.AccountInfo == ai)

@@ -9,7 +9,7 @@ namespace Unet
 {
     public class Msg
     {
-        public byte TTL = 7;
+        public byte TTL = Params.DefaultTTL;
         public byte Hops = 0;
         public byte Ver = 2;
         public Guid Guid = Guid.NewGuid();

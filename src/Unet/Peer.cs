@@ -74,7 +74,7 @@ namespace Unet {
 				Ut.Throw();
 			PeerMan pm = UnetMan.Instance.PeerMan;
 			lock (pm) {
-				if (pm.ActivePeers.Count > 30)
+				if (pm.ActivePeers.Count > Params.MaxNumPeers)
 					pm.ActivePeers.RemoveAt(pm.ActivePeers.Count-1);
 				ReActivate();
 				}

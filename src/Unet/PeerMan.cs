@@ -14,7 +14,7 @@ namespace Unet {
 			lock (this) {
 				for (int i=Peers.Count-1; i>=0; i--) {
 					Peer peer = (Peer)Peers[i];
-					if (peer.Bad && DateTime.Now - peer.TimeLastReceived > TimeSpan.FromSeconds(240))
+					if (peer.Bad && DateTime.Now - peer.TimeLastReceived > TimeSpan.FromSeconds(Params.RemovePeerPeriod))
 						Peers.Remove(peer);
 					}
 				foreach (Peer p in Peers)
@@ -53,8 +53,8 @@ namespace Unet {
 						return peer;
 						}
 
-				if (Peers.Count >= 30) {
-					Peers.RemoveRange(30, Peers.Count-30);					
+				if (Peers.Count >= Params.MaxNumPeers) {
+					Peers.RemoveRange(Params.MaxNumPeers, Peers.Count-Params.MaxNumPeers);					
 					for (int i=Peers.Count-1; i>=0; i--)
 						if (((Peer)Peers[i]).Bad)
 							Peers.RemoveAt(i);

@@ -15,7 +15,7 @@ namespace Unet {
 	
 		public TcpConnection(TcpClientEx tcpClient) {
 			TcpClient = tcpClient;
-			SleepTime = 10000;
+			SleepTime = Params.ConnectionPause * 1000;
 			UnetMan.Instance.ThreadMan.Add(this);
 			}
 

@@ -21,10 +21,9 @@ namespace Unet {
 		foreach (IPEndPoint ep in adrs) 
 			Ut.Write(wr, ep);
 		byte[] bf = ms.ToArray();
-		ushort port = 5777;
 		try {
-			for (int i=0; i<5; i++) 
-				Send(bf, bf.Length, new IPEndPoint(IPAddress.Parse("255.255.255.255"), port+i));						
+			for (int i=0; i<Params.NumberOfAlternatePorts; i++) 
+				Send(bf, bf.Length, new IPEndPoint(IPAddress.Broadcast, Params.DefaultPort+i));						
 			}
 		finally {
 			Close();
@@ -34,7 +33,7 @@ namespace Unet {
 
  class MsgExecutor : IThreadable {		
 		internal MsgExecutor() {
-			SleepTime = 5000;
+			SleepTime = Params.PingPeriod * 1000;
 			}
 
 		protected override void VExecuteNonLoop() {			
@@ -111,7 +110,7 @@ namespace Unet {
 			new BroadcastClient().Broadcast();
 			}
 
-		if (bad.Count != 0 && !bDownloaded || DateTime.Now - dtPrev > TimeSpan.FromSeconds(120)) {
+		if (bad.Count != 0 && !bDownloaded || DateTime.Now - dtPrev > TimeSpan.FromSeconds(Params.WebRequestPeriod)) {
 			UnetMan.Instance.PeerMan.MakeAllGood();
 			dtPrev = DateTime.Now;
 
@@ -124,7 +123,7 @@ namespace Unet {
 				IPEndPoint ep = UnetMan.Instance.TUClient.TcpClient.PublicEndPoint,
 					       epUdp = UnetMan.Instance.TUClient.UdpClient.PublicEndPoint;
 				if (ep != null && epUdp != null) {
-					string url = new Random((int)DateTime.Now.Ticks).Next() < 1073741823 ? "http://www.peerlist.example" : "http://www.peerhub.example";
+					string url = new Random((int)DateTime.Now.Ticks).Next() < int.MaxValue/2 ? "http://www.peerlist.example" : "http://www.peerhub.example";
 						url = string.Format("{0}/p2p/addpeer.cgi?{1}", url, ep);
 
 					UnetMan.Instance.Relay(new PeerPacket(UnetMan.Instance.MyGuid, ep, epUdp));
