@@ -16,13 +16,11 @@ namespace Mess {
 class BlobComparer : IEqualityComparer {
 	bool IEqualityComparer.Equals(object x, object y) {
 		byte[] xx = (byte[])x, yy = (byte[])y;
-		if (xx.Length < yy.Length)
-			return false;
-		if (xx.Length > yy.Length)
+		if (xx.Length != yy.Length)
 			return false;
 		for (int i=0; i<xx.Length; ++i)  
 			if (xx[i] != yy[i])
-				return xx[i] == yy[i];
+				return false;
         return true;
 	}
 

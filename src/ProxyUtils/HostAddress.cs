@@ -52,7 +52,7 @@ namespace ProxyUtils
 
         public IPAddress ToIPAddress()
         {
-            return new IPAddress((UInt32)IP4);
+            return new IPAddress(IP4);
         }
 
         public override string ToString()

@@ -118,8 +118,6 @@ namespace ProxyUtils
 
             Proxy.ConnectAndAuthenticate(udpAssociationClient);
             LocEP = udpAssociationClient.GetLocalEndPoint();
-            Stream s = udpAssociationClient.GetStream();
-            BinaryWriter w = new BinaryWriter(s);
 
             UdpEndPoint = Proxy.Cmd(udpAssociationClient, 3, new IPEndPoint(0, 0)).GetEndPoint();
             if (DetermineBindAddress)

@@ -23,7 +23,6 @@ namespace Unet
         [Conditional("DEBUG")]
         internal void Log()
         {
-            Peer p = Msg.PeerFrom;
         }
 
         [NonSerialized]

@@ -104,7 +104,7 @@ namespace Unet {
          msg.Write(new BinaryWriter(sm));
 			byte[] ar = sm.ToArray();
 			SentBytes += ar.Length;
-			UnetMan.Instance.SentBytes += (uint)ar.Length;
+			UnetMan.Instance.SentBytes += ar.Length;
 			if (TcpConnection != null) {
 				try {
 					BinaryWriter bw = new BinaryWriter(TcpConnection.TcpClient.GetStream());

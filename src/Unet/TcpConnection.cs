@@ -119,12 +119,11 @@ namespace Unet {
 					state = 2;
 					if (peer != null) {
 						string[] hs = {"Unet-Guid: " + UnetMan.Instance.MyGuid.ToString()};
-						WebHeaderCollection headers;
 						try {
 							state = 3;
 							Peer picked = peer;
 							peer = GuidFromHeaders(
-								headers = UnetMan.Instance.TUClient.TcpClient.ConnectGet(TcpClient, peer.TcpEndPoint, hs),
+								UnetMan.Instance.TUClient.TcpClient.ConnectGet(TcpClient, peer.TcpEndPoint, hs),
 								peer);
 							lock (UnetMan.Instance.PeerMan) {
 								picked.TcpConnection = null;
