@@ -65,12 +65,12 @@ namespace App {
 			Proxy proxy = null;
 			ProxyType ptype = ProxyType.Default;
 			{
-				RegistryKey updateKey= UserAppRegistryKey;
+				RegistryKey appKey= UserAppRegistryKey;
 				RegistryKey o_opt_key= null;
-				if (updateKey!=null) {
+				if (appKey!=null) {
 					// CreateSubKey makes the OptionsProxy key on first read, so a missing key
 					// falls back to type 0, which is Default.
-					o_opt_key= updateKey.CreateSubKey("OptionsProxy");
+					o_opt_key= appKey.CreateSubKey("OptionsProxy");
 					ptype= (ProxyType)o_opt_key.GetValue("ProxyType", 0);
 				}		
 				string host;

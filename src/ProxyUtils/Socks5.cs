@@ -56,15 +56,15 @@ namespace ProxyUtils
 
         protected override void VExecute()
         {
-            Socks5Bind b2 = Bind.Proxy.Bind(Bind.LocEP);
+            Socks5Bind socks5Bind = Bind.Proxy.Bind(Bind.LocEP);
 
-            if (b2.EndPoint.Address.Equals(IPAddress.Any))
+            if (socks5Bind.EndPoint.Address.Equals(IPAddress.Any))
             {
                 Bind.BindAddress = Bind.Proxy.HostPort.GetEndPoint().Address;
             }
             else
             {
-                Bind.BindAddress = b2.EndPoint.Address;
+                Bind.BindAddress = socks5Bind.EndPoint.Address;
             }
 
             Bind.SendTo(Bind.RandomArray, new IPEndPoint(Bind.LocEP.Address, ((IPEndPoint)Bind.ReceiveSocket.LocalEndPoint).Port));

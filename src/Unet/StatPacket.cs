@@ -70,9 +70,9 @@ namespace Unet
             foreach (string s in coll)
                 sb.Append(s + "\n");
 
-            StatPacket p2 = new StatPacket();
-            p2.Stat = sb.ToString();
-            UnetMan.Instance.Relay(p2);
+            StatPacket statPacket = new StatPacket();
+            statPacket.Stat = sb.ToString();
+            UnetMan.Instance.Relay(statPacket);
         }
 
         public override void Write(BinaryWriter w)

@@ -39,7 +39,7 @@ namespace Unet {
 				base.Stop();
 				}
 			}
-		Peer GuidFromHeaders(WebHeaderCollection headers, Peer peer) {
+		Peer PeerFromHeaders(WebHeaderCollection headers, Peer peer) {
 			string s = headers["Unet-Guid"];
 			if (s == null)
 				throw new PeerConnectException();
@@ -122,7 +122,7 @@ namespace Unet {
 						try {
 							state = 3;
 							Peer picked = peer;
-							peer = GuidFromHeaders(
+							peer = PeerFromHeaders(
 								UnetMan.Instance.TUClient.TcpClient.ConnectGet(TcpClient, peer.TcpEndPoint, hs),
 								peer);
 							lock (UnetMan.Instance.PeerMan) {
@@ -167,7 +167,7 @@ namespace Unet {
 
 						WebHeaderCollection headers = Ut.ReadHttpHeader(stm);
 
-						peer = GuidFromHeaders(headers, null);
+						peer = PeerFromHeaders(headers, null);
 
 						lock (UnetMan.Instance.PeerMan) {							
 							if (peer.TcpConnection != null)

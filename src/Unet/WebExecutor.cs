@@ -43,19 +43,19 @@ namespace Unet {
 				while (UnetMan.Instance.QueueMsg.Count != 0)
 					UnetMan.Instance.Process((Msg)UnetMan.Instance.QueueMsg.Dequeue());
 
-				DateTime dtOld = DateTime.Now - TimeSpan.FromMilliseconds(SleepTime);				
-				DateTime dtOld2 = DateTime.Now - TimeSpan.FromMilliseconds(SleepTime*3);
-				bool b = UnetMan.Instance.TimeLastReceived > dtOld2;
-				if (UnetMan.Instance.Connected != b)
-					UnetMan.Instance.ConnectionStateChanged(b);
+				DateTime timeNotInactive = DateTime.Now - TimeSpan.FromMilliseconds(SleepTime);				
+				DateTime timeInactive = DateTime.Now - TimeSpan.FromMilliseconds(SleepTime*3);
+				bool connected = UnetMan.Instance.TimeLastReceived > timeInactive;
+				if (UnetMan.Instance.Connected != connected)
+					UnetMan.Instance.ConnectionStateChanged(connected);
 
 				PeerMan pm = UnetMan.Instance.PeerMan;
 				lock (pm) {
 					for (int i=pm.ActivePeers.Count-1; i >= 0; --i) {
 						Peer p = (Peer)pm.ActivePeers[i];
-						if (p.TimeLastReceived < dtOld2)
+						if (p.TimeLastReceived < timeInactive)
 							p.Deactivate();
-						else if (p.TimeLastReceived < dtOld || p.TimeLastSent < dtOld)
+						else if (p.TimeLastReceived < timeNotInactive || p.TimeLastSent < timeNotInactive)
 							p.Send(new PingPacket());
 						}
 					}
@@ -90,10 +90,10 @@ namespace Unet {
 	protected override void VExecute() {
 		int port = ((IPEndPoint)UnetMan.Instance.TUClient.UdpClient.Client.LocalEndPoint).Port;
 
-		ArrayList bad = new ArrayList();
-		ArrayList good = new ArrayList();
+		ArrayList newAddresses = new ArrayList();
+		ArrayList endPoints = new ArrayList();
 		foreach (IPAddress address in Dns.GetHostEntry(Dns.GetHostName()).AddressList) {
-			good.Add(new IPEndPoint(address, port));
+			endPoints.Add(new IPEndPoint(address, port));
 			bool known = false;
 			foreach (IPEndPoint ep in UnetMan.Instance.MyEndPoints)
 				if (ep.Address.Equals(address)) {
@@ -101,16 +101,16 @@ namespace Unet {
 					break;
 					}
 			if (!known)
-				bad.Add(address);
+				newAddresses.Add(address);
 			}
-		UnetMan.Instance.MyEndPoints = good;
+		UnetMan.Instance.MyEndPoints = endPoints;
 
 		if (!bBroadcasted) {
 			bBroadcasted = true;
 			new BroadcastClient().Broadcast();
 			}
 
-		if (bad.Count != 0 && !bDownloaded || DateTime.Now - dtPrev > TimeSpan.FromSeconds(Params.WebRequestPeriod)) {
+		if (newAddresses.Count != 0 && !bDownloaded || DateTime.Now - dtPrev > TimeSpan.FromSeconds(Params.WebRequestPeriod)) {
 			UnetMan.Instance.PeerMan.MakeAllGood();
 			dtPrev = DateTime.Now;
 
@@ -118,7 +118,7 @@ namespace Unet {
 			ReadFrom("http://www.peerhub.example/p2p/peers.txt");
 			}
 		
-		foreach (IPAddress address in bad) {
+		foreach (IPAddress address in newAddresses) {
 			if (Ut.IsGlobal(address)) {
 				IPEndPoint ep = UnetMan.Instance.TUClient.TcpClient.PublicEndPoint,
 					       epUdp = UnetMan.Instance.TUClient.UdpClient.PublicEndPoint;
